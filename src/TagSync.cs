@@ -43,8 +43,8 @@ public class Commands
         using Transaction tr = doc.Database.TransactionManager.StartTransaction();
         foreach (TagType t in TagType.All)
         {
-            int? n = Schedules.Sync(tr, doc.Database, t, m => doc.Editor.WriteMessage("\n  " + m));
-            if (n > 0) doc.Editor.WriteMessage("\n  " + $"{n} edit(s) from the {t.Name} schedule applied to tags.");
+            int? n = Schedules.Sync(tr, doc.Database, t, m => { if (!quiet) doc.Editor.WriteMessage("\n  " + m); });
+            if (n > 0 && !quiet) doc.Editor.WriteMessage("\n  " + $"{n} edit(s) from the {t.Name} schedule applied to tags.");
         }
         tr.Commit();
     }
