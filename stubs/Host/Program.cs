@@ -4,7 +4,7 @@ using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 
 var doc = Application.DocumentManager.Add("");
-Application.NetLoad(Assembly.LoadFrom(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "TagSync.dll")));
+Application.NetLoad(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "TagSync.dll")));
 while (Console.ReadLine() is string line)
     if (line.Trim() != "") doc.SendStringToExecute(line.Trim() + " ", true, false, true);
 Console.WriteLine();
