@@ -58,6 +58,21 @@ internal static class Acad
         block.AppendEntity(new AttributeDefinition { Tag = "NUMBER" });
     }
 
+    /// <summary>A door tag and the door schedule, in the drawing.</summary>
+    public static (Database Db, BlockReference Tag, Table Table) Scheduled(Document doc)
+    {
+        var db = doc.Database;
+        using var tr = db.TransactionManager.StartTransaction();
+        var tag = Tag(tr, db, TagType.Door);
+        return (db, tag, DoorSchedule(tr, db));
+    }
+
+    public static string Attr(Database db, BlockReference tag, string field)
+    {
+        using var tr = db.TransactionManager.StartTransaction();
+        return Tags.Attr(tr, tag, field);
+    }
+
     public static Table DoorSchedule(Transaction tr, Database db) =>
         Schedules.Create(tr, db, db.CurrentSpaceId, TagType.Door, new Point3d(0, 20, 0));
 

@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace TagSync.Tests;
@@ -26,30 +25,20 @@ public class JobTests
     public void Auto_sync_takes_a_TABLEDIT_to_its_tag_quietly_and_reports_it_after_TAGSYNCLOG()
     {
         // in the drawing open at the start, then in one opened later
-        var (start, later) = (Scheduled(Acad.StartDrawing), Scheduled(Acad.NewDrawing()));
+        var (start, later) = (Acad.StartDrawing, Acad.NewDrawing());
+        var (startDb, startTag, startTable) = Acad.Scheduled(start);
+        var (laterDb, laterTag, laterTable) = Acad.Scheduled(later);
         AutoSync.Verbose = false;
-        Assert.DoesNotContain("applied", Acad.Type(start.Doc, "TABLEDIT", start.Table, "2", "1", "36"));
-        Assert.Equal("36", Attr(start.Doc, start.Tag, "WIDTH"));
-        Assert.Contains("TagSync messages on.", Acad.Type(later.Doc, "TAGSYNCLOG"));
+        Assert.DoesNotContain("applied", Acad.Type(start, "TABLEDIT", startTable.Handle.ToString(), "2", "1", "36"));
+        Assert.Equal("36", Acad.Attr(startDb, startTag, "WIDTH"));
+        Assert.Contains("TagSync messages on.", Acad.Type(later, "TAGSYNCLOG"));
         try
         {
-            Assert.Contains("1 edit(s) from the Door schedule applied to tags.", Acad.Type(later.Doc, "TABLEDIT", later.Table, "2", "2", "80"));
+            Assert.Contains("1 edit(s) from the Door schedule applied to tags.",
+                Acad.Type(later, "TABLEDIT", laterTable.Handle.ToString(), "2", "2", "80"));
         }
         finally { AutoSync.Verbose = false; }
-        Assert.Equal("80", Attr(later.Doc, later.Tag, "HEIGHT"));
-    }
-
-    private static (Document Doc, BlockReference Tag, string Table) Scheduled(Document doc)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var tag = Acad.Tag(tr, doc.Database, TagType.Door);
-        return (doc, tag, Acad.DoorSchedule(tr, doc.Database).Handle.ToString());
-    }
-
-    private static string Attr(Document doc, BlockReference tag, string field)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        return Tags.Attr(tr, tag, field);
+        Assert.Equal("80", Acad.Attr(laterDb, laterTag, "HEIGHT"));
     }
 
     [Fact]
@@ -135,17 +124,10 @@ public class JobTests
     public void Tagsync_takes_a_cell_edit_to_its_tag()
     {
         var doc = Acad.NewDrawing();
-        var db = doc.Database;
-        BlockReference tag;
-        using (var tr = db.TransactionManager.StartTransaction())
-        {
-            tag = Acad.Tag(tr, db, TagType.Door);
-            Acad.DoorSchedule(tr, db).Cells[2, 3].TextString = "Flush";
-            tr.Commit();
-        }
+        var (db, tag, table) = Acad.Scheduled(doc);
+        table.Cells[2, 3].TextString = "Flush";
         Assert.Contains("Schedules synced.", Acad.Type(doc, "TAGSYNC"));
-        using (var tr = db.TransactionManager.StartTransaction())
-            Assert.Equal("Flush", Tags.Attr(tr, tag, "TYPE"));
+        Assert.Equal("Flush", Acad.Attr(db, tag, "TYPE"));
     }
 
     [Fact]

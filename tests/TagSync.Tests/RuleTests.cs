@@ -14,41 +14,26 @@ public class RuleTests
         Assert.Equal((12, 2), (Tags.NumOf("D12"), Tags.NumOf("WB", "W")));
     }
 
-    // A drawing with one door tag and its schedule; what Sync logged lands in log.
-    private static (Database Db, BlockReference Tag, Table Table) Scheduled()
-    {
-        var db = Acad.NewDrawing().Database;
-        using var tr = db.TransactionManager.StartTransaction();
-        var tag = Acad.Tag(tr, db, TagType.Door);
-        return (db, tag, Acad.DoorSchedule(tr, db));
-    }
-
     private static int? Sync(Database db, List<string> log)
     {
         using var tr = db.TransactionManager.StartTransaction();
         return Schedules.Sync(tr, db, TagType.Door, log.Add);
     }
 
-    private static string Attr(Database db, BlockReference tag, string field)
-    {
-        using var tr = db.TransactionManager.StartTransaction();
-        return Tags.Attr(tr, tag, field);
-    }
-
     [Fact]
     public void Sync_pushes_an_edit_once()
     {
-        var (db, tag, table) = Scheduled();
+        var (db, tag, table) = Acad.Scheduled(Acad.NewDrawing());
         table.Cells[2, 1].TextString = "36";
         Assert.Equal(1, Sync(db, []));
-        Assert.Equal("36", Attr(db, tag, "WIDTH"));
+        Assert.Equal("36", Acad.Attr(db, tag, "WIDTH"));
         Assert.Equal(0, Sync(db, []));
     }
 
     [Fact]
     public void Sync_lets_a_tag_changed_elsewhere_win_over_the_table()
     {
-        var (db, tag, table) = Scheduled();
+        var (db, tag, table) = Acad.Scheduled(Acad.NewDrawing());
         using (var tr = db.TransactionManager.StartTransaction()) Tags.SetAttr(tr, tag, "WIDTH", "42");
         Assert.Equal(0, Sync(db, []));
         Assert.Equal("42", Acad.Cell(table, 2, 1));
@@ -57,19 +42,19 @@ public class RuleTests
     [Fact]
     public void Sync_skips_edits_when_rows_were_added_in_the_table()
     {
-        var (db, tag, table) = Scheduled();
+        var (db, tag, table) = Acad.Scheduled(Acad.NewDrawing());
         table.InsertRows(3, 1, 1);
         table.Cells[2, 1].TextString = "36";
         var log = new List<string>();
         Sync(db, log);
         Assert.Contains(log, m => m.StartsWith("Rows were added or removed directly in the Door schedule"));
-        Assert.Equal("", Attr(db, tag, "WIDTH"));
+        Assert.Equal("", Acad.Attr(db, tag, "WIDTH"));
     }
 
     [Fact]
     public void Sync_finds_a_schedule_whose_handle_is_lost_by_its_title_and_refills_it()
     {
-        var (db, _, table) = Scheduled();
+        var (db, _, table) = Acad.Scheduled(Acad.NewDrawing());
         using (var tr = db.TransactionManager.StartTransaction()) Settings.Set(tr, db, "TABLE-Door", "FFFFFF");
         table.XData = null;
         table.Cells[2, 0].TextString = "99";
@@ -99,7 +84,7 @@ public class RuleTests
 
         using (var tr = db.TransactionManager.StartTransaction()) Tags.Upgrade(tr, db, TagType.Door);
         Assert.Equal(1, Sync(db, []));
-        Assert.Equal("36", Attr(db, tag, "WIDTH"));
+        Assert.Equal("36", Acad.Attr(db, tag, "WIDTH"));
     }
 
     [Fact]
