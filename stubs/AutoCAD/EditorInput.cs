@@ -147,72 +147,53 @@ public sealed class Editor
     public PromptResult GetString(PromptStringOptions o) =>
         Ask(o.Message) is string line ? new(PromptStatus.OK, line) : new(PromptStatus.Cancel);
 
-    public PromptResult GetKeywords(PromptKeywordOptions o)
+    // Asks until the answer is understood: ESC is cancel, Enter is enter, and an answer that reads as
+    // nothing prints retry and asks again.
+    private T Until<T>(string prompt, T cancel, T enter, Func<string, T?> answer, string retry) where T : class
     {
         while (true)
         {
-            string? line = Ask(o.Keywords.Show(o.Message));
-            if (line == null) return new(PromptStatus.Cancel);
-            if (line == "") return o.Keywords.Default is string d ? new(PromptStatus.OK, d) : new(PromptStatus.None);
-            if (o.Keywords.Find(line) is string k) return new(PromptStatus.OK, k);
-            WriteMessage("\nInvalid option keyword.");
+            string? line = Ask(prompt);
+            if (line == null) return cancel;
+            if (line == "") return enter;
+            if (answer(line) is T result) return result;
+            WriteMessage(retry);
         }
     }
 
-    public PromptIntegerResult GetInteger(PromptIntegerOptions o)
-    {
-        while (true)
-        {
-            string? line = Ask(o.Message);
-            if (line == null) return new(PromptStatus.Cancel);
-            if (line == "") return new(PromptStatus.None);
-            if (int.TryParse(line, out int v) && v >= o.LowerLimit && v <= o.UpperLimit) return new(PromptStatus.OK, v);
-            WriteMessage($"\nRequires a whole number from {o.LowerLimit} to {o.UpperLimit}.");
-        }
-    }
+    public PromptResult GetKeywords(PromptKeywordOptions o) =>
+        Until(o.Keywords.Show(o.Message), new PromptResult(PromptStatus.Cancel),
+            o.Keywords.Default is string d ? new(PromptStatus.OK, d) : new(PromptStatus.None),
+            line => o.Keywords.Find(line) is string k ? new PromptResult(PromptStatus.OK, k) : null,
+            "\nInvalid option keyword.");
 
-    public PromptDoubleResult GetDistance(PromptDistanceOptions o)
-    {
-        while (true)
-        {
-            string? line = Ask(o.Message);
-            if (line == null) return new(PromptStatus.Cancel);
-            if (line == "") return new(PromptStatus.None);
-            if (double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
-                && (v != 0 || o.AllowZero) && (v >= 0 || o.AllowNegative))
-                return new(PromptStatus.OK, v);
-            WriteMessage("\nRequires a distance" + (o.AllowNegative ? "." : " above zero."));
-        }
-    }
+    public PromptIntegerResult GetInteger(PromptIntegerOptions o) =>
+        Until(o.Message, new PromptIntegerResult(PromptStatus.Cancel), new(PromptStatus.None),
+            line => int.TryParse(line, out int v) && v >= o.LowerLimit && v <= o.UpperLimit ? new PromptIntegerResult(PromptStatus.OK, v) : null,
+            $"\nRequires a whole number from {o.LowerLimit} to {o.UpperLimit}.");
+
+    public PromptDoubleResult GetDistance(PromptDistanceOptions o) =>
+        Until(o.Message, new PromptDoubleResult(PromptStatus.Cancel), new(PromptStatus.None),
+            line => double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
+                && (v != 0 || o.AllowZero) && (v >= 0 || o.AllowNegative) ? new PromptDoubleResult(PromptStatus.OK, v) : null,
+            "\nRequires a distance" + (o.AllowNegative ? "." : " above zero."));
 
     public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
 
-    public PromptPointResult GetPoint(PromptPointOptions o)
-    {
-        while (true)
+    public PromptPointResult GetPoint(PromptPointOptions o) =>
+        Until(o.Keywords.Show(o.Message), new PromptPointResult(PromptStatus.Cancel), new(PromptStatus.None), line =>
         {
-            string? line = Ask(o.Keywords.Show(o.Message));
-            if (line == null) return new(PromptStatus.Cancel);
-            if (line == "") return new(PromptStatus.None);
-            if (o.Keywords.Find(line) is string k) return new(PromptStatus.Keyword, keyword: k);
+            if (o.Keywords.Find(line) is string k) return new PromptPointResult(PromptStatus.Keyword, keyword: k);
             var xyz = line.Split(',').Select(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : (double?)null).ToList();
-            if (xyz.Count is 2 or 3 && xyz.All(v => v != null))
-                return new(PromptStatus.OK, new Point3d(xyz[0]!.Value, xyz[1]!.Value, xyz.Count == 3 ? xyz[2]!.Value : 0));
-            WriteMessage("\nType a point as x,y or x,y,z.");
-        }
-    }
+            return xyz.Count is 2 or 3 && xyz.All(v => v != null)
+                ? new PromptPointResult(PromptStatus.OK, new Point3d(xyz[0]!.Value, xyz[1]!.Value, xyz.Count == 3 ? xyz[2]!.Value : 0))
+                : null;
+        }, "\nType a point as x,y or x,y,z.");
 
-    public PromptEntityResult GetEntity(PromptEntityOptions o)
-    {
-        while (true)
-        {
-            string? line = Ask(o.Message);
-            if (line == null) return new(PromptStatus.Cancel);
-            if (line == "") return new(PromptStatus.None);
-            if (Find(line) is ObjectId id && o.Allows(id.Object!)) return new(PromptStatus.OK, id);
-            WriteMessage(o.Reject);
-        }
-    }
+    public PromptEntityResult GetEntity(PromptEntityOptions o) =>
+        Until(o.Message, new PromptEntityResult(PromptStatus.Cancel), new(PromptStatus.None),
+            line => Find(line) is ObjectId id && o.Allows(id.Object!) ? new PromptEntityResult(PromptStatus.OK, id) : null,
+            o.Reject);
 
     public PromptSelectionResult GetSelection(PromptSelectionOptions o, SelectionFilter filter)
     {
