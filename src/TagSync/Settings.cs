@@ -46,7 +46,7 @@ public static class Settings
         else
         {
             var xr = new Xrecord { Data = rb };
-            dict.UpgradeOpen();
+            if(!dict.IsWriteEnabled) dict.UpgradeOpen();
             dict.SetAt(key, xr);
             tr.AddNewlyCreatedDBObject(xr, true);
         }

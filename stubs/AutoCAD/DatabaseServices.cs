@@ -127,7 +127,7 @@ public class DBObject
     public ObjectId OwnerId { get; internal set; }
     public Handle Handle { get; internal set; }
     public bool IsWriteEnabled { get; internal set; } = true;
-    public void UpgradeOpen() => IsWriteEnabled = true;
+    public void UpgradeOpen() => IsWriteEnabled = IsWriteEnabled ? throw new Runtime.Exception("eWasOpenForWrite") : true;
 
     public ResultBuffer? XData { get; set; }
 
