@@ -348,7 +348,7 @@ public class Commands
             : "\nPaste your TagSync license key: ") { AllowSpaces = false });
         if (kr.Status != PromptStatus.OK || kr.StringResult.Trim() == "") return;
         Say("Activating...");
-        Say("TagSync: " + License.Activate(kr.StringResult).Item2);
+        Say("TagSync: " + License.Activate(kr.StringResult).message);
     }
 
     [CommandMethod("TAGDEACTIVATE")]
@@ -358,7 +358,7 @@ public class Commands
             "\nRelease TagSync's activation on this computer so you can use the key elsewhere? [Yes/No] <No>: ", "Yes No")
         { AllowNone = true });
         if (kr.Status == PromptStatus.OK && kr.StringResult == "Yes")
-            Say("TagSync: " + License.Deactivate().Item2);
+            Say("TagSync: " + License.Deactivate().message);
     }
 
     [CommandMethod("TAGSYNCLOG")]
@@ -398,11 +398,11 @@ public class Commands
             (string)Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("DWGNAME")) + "-" + type.Name.ToLowerInvariant() + "-schedule.csv");
 
         var sb = new StringBuilder();
-        sb.AppendLine(string.Join(",", type.Columns.Select(c => Q(c.Item2))));
+        sb.AppendLine(string.Join(",", type.Columns.Select(c => Q(c.Label))));
         using (Transaction tr = Db.TransactionManager.StartTransaction())
         {
             foreach (BlockReference br in Tags.SortByNumber(tr, Tags.All(tr, Db, type)))
-                sb.AppendLine(string.Join(",", type.Columns.Select(c => Q(Tags.Attr(tr, br, c.Item1)))));
+                sb.AppendLine(string.Join(",", type.Columns.Select(c => Q(Tags.Attr(tr, br, c.Tag)))));
             tr.Commit();
         }
         try

@@ -36,7 +36,7 @@ public static class Schedules
     // One row per tag (number order), one value per column.
     static List<(BlockReference Br, string[] Values)> TagRows(Transaction tr, Database db, TagType type)
         => Tags.SortByNumber(tr, Tags.All(tr, db, type))
-            .Select(br => (br, type.Columns.Select(c => Tags.Attr(tr, br, c.Item1)).ToArray()))
+            .Select(br => (br, type.Columns.Select(c => Tags.Attr(tr, br, c.Tag)).ToArray()))
             .ToList();
 
     // ---------- finding the table ----------
@@ -126,7 +126,7 @@ public static class Schedules
         Mark(tr, db, t, type);
         for (int c = 0; c < cols.Length; c++)
         {
-            int widest = rows.Select(row => row.Values[c].Length).Append(cols[c].Item2.Length).Max();
+            int widest = rows.Select(row => row.Values[c].Length).Append(cols[c].Label.Length).Max();
             t.Columns[c].Width = 0.9 * h * widest + 2.0 * h;
         }
         for (int r = 0; r < t.Rows.Count; r++)
@@ -142,7 +142,7 @@ public static class Schedules
         }
         SetCell(t, 0, 0, type.Name.ToUpperInvariant() + " SCHEDULE", 1.4 * h);
         for (int c = 0; c < cols.Length; c++)
-            SetCell(t, 1, c, cols[c].Item2.ToUpperInvariant(), h);
+            SetCell(t, 1, c, cols[c].Label.ToUpperInvariant(), h);
         Settings.Set(tr, db, TableKey(type), t.Handle.ToString());
         Fill(tr, db, t, type, true);
         return t;
@@ -178,10 +178,10 @@ public static class Schedules
             var head = t.Cells[1, 0];
             double? height = head.TextHeight;
             var align = head.Alignment;
-            head.TextString = Escape(type.Columns[0].Item2.ToUpperInvariant());
+            head.TextString = Escape(type.Columns[0].Label.ToUpperInvariant());
             if (height > 0) head.TextHeight = height;
             if (align.HasValue) head.Alignment = align;
-            double width = 0.9 * h * type.Columns[0].Item2.Length + 2.0 * h;
+            double width = 0.9 * h * type.Columns[0].Label.Length + 2.0 * h;
             if (t.Columns[0].Width < width) t.Columns[0].Width = width;
         }
 
@@ -285,7 +285,7 @@ public static class Schedules
                 {
                     string text = CellText(t, 2 + i, c);
                     if (text == parts[c + 1]) continue;
-                    if (Tags.SetAttr(tr, br, cols[c].Item1, text))
+                    if (Tags.SetAttr(tr, br, cols[c].Tag, text))
                     {
                         if (!t.IsWriteEnabled) t.UpgradeOpen();
                         t.Cells[2 + i, c].TextHeight = h;
@@ -293,7 +293,7 @@ public static class Schedules
                     }
                     else
                     {
-                        missing.Add(cols[c].Item1);
+                        missing.Add(cols[c].Tag);
                     }
                 }
             }

@@ -31,15 +31,15 @@ public sealed class TagType
     public string Layer { get; }
     public short Color { get; }
 
-    // Raw sheet columns (excluding NUMBER) in sheet order.
-    public (string Col, string Attr)[] Fields { get; }
+    // Data fields (excluding NUMBER) in schedule column order: attribute tag, column label.
+    public (string Tag, string Label)[] Fields { get; }
 
-    // Full sheet header — NUMBER + fields.
-    public (string Col, string Attr)[] Columns =>
+    // Full schedule header — NUMBER + fields.
+    public (string Tag, string Label)[] Columns =>
         [("NUMBER", "Symbol"), .. Fields];
 
     private TagType(string name, string block, bool hexagon, string layer, short color,
-        (string Col, string Attr)[] fields)
+        (string Tag, string Label)[] fields)
     {
         Name = name; Block = block; Hexagon = hexagon;
         Layer = layer; Color = color; Fields = fields;

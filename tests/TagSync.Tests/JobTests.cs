@@ -53,7 +53,7 @@ public class JobTests
         Assert.Equal(["1", "2", "D3"], new[] { first, second, third }.Select(br => Tags.Attr(tr, br, "NUMBER")));
         Assert.Equal("A-DOOR-IDEN", first.Layer);
         var fields = first.AttributeCollection.Select(id => (AttributeReference)tr.GetObject(id, OpenMode.ForRead)).ToList();
-        Assert.Equal(["NUMBER", .. TagType.Door.Fields.Select(f => f.Col)], fields.Select(a => a.Tag));
+        Assert.Equal(["NUMBER", .. TagType.Door.Fields.Select(f => f.Tag)], fields.Select(a => a.Tag));
         Assert.All(fields.Skip(1), a => Assert.True(a.Invisible));
 
         var windows = new[] { Acad.Tag(tr, db, TagType.Window), Acad.Tag(tr, db, TagType.Window, 5) };
