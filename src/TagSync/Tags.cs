@@ -16,14 +16,14 @@ public static class Tags
         {
             return layerTable[name];
         }
-        LayerTableRecord obj = new LayerTableRecord
+        LayerTableRecord layer = new LayerTableRecord
         {
             Name = name,
             Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, color)
         };
         layerTable.UpgradeOpen();
-        ObjectId result = layerTable.Add(obj);
-        tr.AddNewlyCreatedDBObject(obj, add: true);
+        ObjectId result = layerTable.Add(layer);
+        tr.AddNewlyCreatedDBObject(layer, add: true);
         return result;
     }
 
@@ -60,22 +60,22 @@ public static class Tags
         {
             return blockTable[type.Block];
         }
-        BlockTableRecord obj = new BlockTableRecord
+        BlockTableRecord btr = new BlockTableRecord
         {
             Name = type.Block,
             Origin = Point3d.Origin
         };
         blockTable.UpgradeOpen();
-        ObjectId result = blockTable.Add(obj);
-        tr.AddNewlyCreatedDBObject(obj, add: true);
+        ObjectId result = blockTable.Add(btr);
+        tr.AddNewlyCreatedDBObject(btr, add: true);
         Entity entity;
         if (type.Hexagon)
         {
             Polyline polyline = new Polyline();
             for (int i = 0; i < 6; i++)
             {
-                double num = (double)i * Math.PI / 3.0;
-                polyline.AddVertexAt(i, new Point2d(0.5 * Math.Cos(num), 0.5 * Math.Sin(num)), 0.0, 0.0, 0.0);
+                double angle = i * Math.PI / 3.0;
+                polyline.AddVertexAt(i, new Point2d(0.5 * Math.Cos(angle), 0.5 * Math.Sin(angle)), 0.0, 0.0, 0.0);
             }
             polyline.Closed = true;
             entity = polyline;
@@ -86,7 +86,7 @@ public static class Tags
         }
         entity.Layer = "0";
         entity.ColorIndex = 0;
-        obj.AppendEntity(entity);
+        btr.AppendEntity(entity);
         tr.AddNewlyCreatedDBObject(entity, add: true);
         AttributeDefinition attributeDefinition = new AttributeDefinition
         {
@@ -101,14 +101,13 @@ public static class Tags
         attributeDefinition.TextStyleId = StandardStyle(tr, db);
         attributeDefinition.Justify = AttachmentPoint.MiddleCenter;
         attributeDefinition.AlignmentPoint = Point3d.Origin;
-        AttributeDefinition attributeDefinition2 = attributeDefinition;
-        obj.AppendEntity(attributeDefinition2);
-        tr.AddNewlyCreatedDBObject(attributeDefinition2, add: true);
+        btr.AppendEntity(attributeDefinition);
+        tr.AddNewlyCreatedDBObject(attributeDefinition, add: true);
         foreach (var field in type.Fields)
         {
-            AttributeDefinition attributeDefinition3 = HiddenDef(tr, db, field);
-            obj.AppendEntity(attributeDefinition3);
-            tr.AddNewlyCreatedDBObject(attributeDefinition3, add: true);
+            AttributeDefinition hidden = HiddenDef(tr, db, field);
+            btr.AppendEntity(hidden);
+            tr.AddNewlyCreatedDBObject(hidden, add: true);
         }
         return result;
     }
@@ -134,8 +133,8 @@ public static class Tags
         {
             return new List<string>();
         }
-        HashSet<string> have = AttDefs(tr, blockTable[type.Block]).Select((AttributeDefinition d) => d.Tag.ToUpperInvariant()).ToHashSet();
-        return (from f in type.Fields.Select(((string tag, string _) f) => f.tag)
+        HashSet<string> have = AttDefs(tr, blockTable[type.Block]).Select(d => d.Tag.ToUpperInvariant()).ToHashSet();
+        return (from f in type.Fields.Select(f => f.Tag)
             where !have.Contains(f)
             select f).ToList();
     }
@@ -149,28 +148,28 @@ public static class Tags
         }
         BlockTable blockTable = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         BlockTableRecord blockTableRecord = (BlockTableRecord)tr.GetObject(blockTable[type.Block], OpenMode.ForWrite);
-        List<AttributeDefinition> list = new List<AttributeDefinition>();
-        foreach (var item in type.Fields.Where(((string tag, string _) f) => missing.Contains(f.tag)))
+        List<AttributeDefinition> added = new List<AttributeDefinition>();
+        foreach (var field in type.Fields.Where(f => missing.Contains(f.Tag)))
         {
-            AttributeDefinition attributeDefinition = HiddenDef(tr, db, item);
+            AttributeDefinition attributeDefinition = HiddenDef(tr, db, field);
             blockTableRecord.AppendEntity(attributeDefinition);
             tr.AddNewlyCreatedDBObject(attributeDefinition, add: true);
-            list.Add(attributeDefinition);
+            added.Add(attributeDefinition);
         }
-        List<BlockReference> list2 = All(tr, db, type);
-        foreach (BlockReference item2 in list2)
+        List<BlockReference> tags = All(tr, db, type);
+        foreach (BlockReference br in tags)
         {
-            item2.UpgradeOpen();
-            foreach (AttributeDefinition item3 in list)
+            br.UpgradeOpen();
+            foreach (AttributeDefinition def in added)
             {
                 AttributeReference attributeReference = new AttributeReference();
-                attributeReference.SetAttributeFromBlock(item3, item2.BlockTransform);
+                attributeReference.SetAttributeFromBlock(def, br.BlockTransform);
                 attributeReference.TextString = "";
-                item2.AttributeCollection.AppendAttribute(attributeReference);
+                br.AttributeCollection.AppendAttribute(attributeReference);
                 tr.AddNewlyCreatedDBObject(attributeReference, add: true);
             }
         }
-        return list2.Count;
+        return tags.Count;
     }
 
     public static double Squeeze(string num)
@@ -179,7 +178,7 @@ public static class Tags
         {
             return 1.0;
         }
-        return 3.0 / (double)num.Length;
+        return 3.0 / num.Length;
     }
 
     public static BlockReference Insert(Transaction tr, Database db, ObjectId spaceId, TagType type, string layer, Point3d wcs, double size, string num)
@@ -289,8 +288,8 @@ public static class Tags
         string text = "";
         for (; n > 0; n = (n - 1) / 26)
         {
-            char reference = (char)(65 + (n - 1) % 26);
-            text = new string(reference, 1) + text;
+            char letter = (char)('A' + (n - 1) % 26);
+            text = letter + text;
         }
         return text;
     }
@@ -306,7 +305,7 @@ public static class Tags
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
-            num = num * 26 + (c - 65 + 1);
+            num = num * 26 + (c - 'A' + 1);
         }
         return num;
     }
@@ -324,7 +323,7 @@ public static class Tags
     {
         if (s.Any(char.IsDigit))
         {
-            if (!int.TryParse(new string(s.SkipWhile((char c) => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray()), out var result))
+            if (!int.TryParse(new string(s.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray()), out var result))
             {
                 return 0;
             }
@@ -345,19 +344,19 @@ public static class Tags
 
     public static int NextNumber(Transaction tr, Database db, TagType type)
     {
-        return All(tr, db, type).Select((BlockReference br) => NumOf(tr, br)).DefaultIfEmpty()
+        return All(tr, db, type).Select(br => NumOf(tr, br)).DefaultIfEmpty()
             .Max() + 1;
     }
 
     public static bool HasNumberMarks(Transaction tr, Database db, TagType type)
     {
-        return All(tr, db, type).Any((BlockReference br) => Attr(tr, br, "NUMBER").Any(char.IsDigit));
+        return All(tr, db, type).Any(br => Attr(tr, br, "NUMBER").Any(char.IsDigit));
     }
 
     public static List<string> Duplicates(Transaction tr, Database db, TagType type)
     {
         return (from g in (from br in All(tr, db, type)
-                select Attr(tr, br, "NUMBER")).GroupBy((string v) => v)
+                select Attr(tr, br, "NUMBER")).GroupBy(v => v)
             where g.Count() > 1
             select g.Key).ToList();
     }
@@ -371,8 +370,8 @@ public static class Tags
 
     public static List<BlockReference> SortByPosition(IEnumerable<BlockReference> tags)
     {
-        List<BlockReference> L = tags.ToList();
-        L.Sort((BlockReference a, BlockReference b) => (Math.Abs(a.Position.Y - b.Position.Y) > 0.5 * a.ScaleFactors.X) ? b.Position.Y.CompareTo(a.Position.Y) : a.Position.X.CompareTo(b.Position.X));
-        return L;
+        List<BlockReference> sorted = tags.ToList();
+        sorted.Sort((a, b) => (Math.Abs(a.Position.Y - b.Position.Y) > 0.5 * a.ScaleFactors.X) ? b.Position.Y.CompareTo(a.Position.Y) : a.Position.X.CompareTo(b.Position.X));
+        return sorted;
     }
 }
