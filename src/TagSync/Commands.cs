@@ -44,7 +44,7 @@ public class Commands
         foreach (TagType t in TagType.All)
         {
             int? n = Schedules.Sync(tr, doc.Database, t, m => { if (!quiet) doc.Editor.WriteMessage("\n  " + m); });
-            if (n > 0 && !quiet) doc.Editor.WriteMessage("\n  " + $"{n} edit(s) from the {t.Name} schedule applied to tags.");
+            if (n > 0 && !quiet) doc.Editor.WriteMessage($"\n  {n} edit(s) from the {t.Name} schedule applied to tags.");
         }
         tr.Commit();
     }
@@ -228,9 +228,8 @@ public class Commands
         int? start = AskMark("Start", letters, have);
         if (start == null) return;
         int n = start.Value;
-        int startNum = n;
         foreach (BlockReference br in tags) Tags.SetAttr(tr, br, "NUMBER", prefix + Tags.Mark(n++, letters));
-        Note($"Renumbered {tags.Count} {type.Name} tag(s): {prefix}{Tags.Mark(startNum, letters)} to {prefix}{Tags.Mark(n - 1, letters)}.");
+        Note($"Renumbered {tags.Count} {type.Name} tag(s): {prefix}{Tags.Mark(start.Value, letters)} to {prefix}{Tags.Mark(n - 1, letters)}.");
         WarnDuplicates(tr, type);
         tr.Commit();
         SyncAll(Doc);
