@@ -116,9 +116,9 @@ public static class Tags
     {
         BlockTableRecord blockTableRecord = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForRead);
         List<AttributeDefinition> list = new List<AttributeDefinition>();
-        foreach (ObjectId item in blockTableRecord)
+        foreach (ObjectId id in blockTableRecord)
         {
-            if (tr.GetObject(item, OpenMode.ForRead) is AttributeDefinition { Constant: false } attributeDefinition)
+            if (tr.GetObject(id, OpenMode.ForRead) is AttributeDefinition { Constant: false } attributeDefinition)
             {
                 list.Add(attributeDefinition);
             }
@@ -192,18 +192,18 @@ public static class Tags
         };
         blockTableRecord.AppendEntity(blockReference);
         tr.AddNewlyCreatedDBObject(blockReference, add: true);
-        foreach (AttributeDefinition item in AttDefs(tr, btrId))
+        foreach (AttributeDefinition def in AttDefs(tr, btrId))
         {
             AttributeReference attributeReference = new AttributeReference();
-            attributeReference.SetAttributeFromBlock(item, blockReference.BlockTransform);
-            if (item.Tag.Equals("NUMBER", StringComparison.OrdinalIgnoreCase))
+            attributeReference.SetAttributeFromBlock(def, blockReference.BlockTransform);
+            if (def.Tag.Equals("NUMBER", StringComparison.OrdinalIgnoreCase))
             {
                 attributeReference.TextString = num;
-                attributeReference.WidthFactor = item.WidthFactor * Squeeze(num);
+                attributeReference.WidthFactor = def.WidthFactor * Squeeze(num);
             }
             else
             {
-                attributeReference.TextString = item.TextString;
+                attributeReference.TextString = def.TextString;
             }
             blockReference.AttributeCollection.AppendAttribute(attributeReference);
             tr.AddNewlyCreatedDBObject(attributeReference, add: true);
@@ -224,11 +224,11 @@ public static class Tags
         }
         BlockTableRecord blockTableRecord = (BlockTableRecord)tr.GetObject(blockTable[type.Block], OpenMode.ForRead);
         List<BlockReference> list = new List<BlockReference>();
-        foreach (ObjectId item in blockTableRecord.GetBlockReferenceIds(directOnly: true, forceValidity: false))
+        foreach (ObjectId id in blockTableRecord.GetBlockReferenceIds(directOnly: true, forceValidity: false))
         {
-            if (!item.IsErased)
+            if (!id.IsErased)
             {
-                BlockReference blockReference = (BlockReference)tr.GetObject(item, OpenMode.ForRead);
+                BlockReference blockReference = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
                 if (((BlockTableRecord)tr.GetObject(blockReference.OwnerId, OpenMode.ForRead)).IsLayout)
                 {
                     list.Add(blockReference);
@@ -245,9 +245,9 @@ public static class Tags
 
     public static string Attr(Transaction tr, BlockReference br, string tag)
     {
-        foreach (ObjectId item in br.AttributeCollection)
+        foreach (ObjectId id in br.AttributeCollection)
         {
-            AttributeReference attributeReference = (AttributeReference)tr.GetObject(item, OpenMode.ForRead);
+            AttributeReference attributeReference = (AttributeReference)tr.GetObject(id, OpenMode.ForRead);
             if (attributeReference.Tag.Equals(tag, StringComparison.OrdinalIgnoreCase))
             {
                 return attributeReference.TextString;
@@ -258,9 +258,9 @@ public static class Tags
 
     public static bool SetAttr(Transaction tr, BlockReference br, string tag, string value)
     {
-        foreach (ObjectId item in br.AttributeCollection)
+        foreach (ObjectId id in br.AttributeCollection)
         {
-            AttributeReference attributeReference = (AttributeReference)tr.GetObject(item, OpenMode.ForRead);
+            AttributeReference attributeReference = (AttributeReference)tr.GetObject(id, OpenMode.ForRead);
             if (attributeReference.Tag.Equals(tag, StringComparison.OrdinalIgnoreCase))
             {
                 if (attributeReference.TextString == value)
